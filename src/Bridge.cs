@@ -61,6 +61,7 @@ namespace Mirono {
             Full("calendar", await CalendarView(null)); break;
           case "calendar.connect": {
               var connecting = calendar.Connect();
+              if (calendar.lastUrlForTest != null) Console.WriteLine("open: " + calendar.lastUrlForTest);
               Full("calendar", await CalendarView(null));
               var r = await connecting;
               if (view == "calendar" && overlay.Full) Full("calendar", await CalendarView(r));
@@ -87,6 +88,7 @@ namespace Mirono {
       if (u == null) return;
       if (Environment.GetEnvironmentVariable("MIRONO_DEBUG") == "1" && Environment.GetEnvironmentVariable("MIRONO_NO_OPEN") == "1") {
         lastUrlForTest = u.AbsoluteUri;
+        Console.WriteLine("open: " + lastUrlForTest);
         return;
       }
       try { Process.Start(u.AbsoluteUri); } catch { }

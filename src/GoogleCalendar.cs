@@ -61,8 +61,9 @@ namespace Mirono
             clientSecret = (debug ? Environment.GetEnvironmentVariable("MIRONO_GCAL_SECRET") : null) ?? ClientSecret;
         }
 
-        // Calendar access is switched off in this build: it never reports as configured.
-        public bool Configured => false;
+        // A real OAuth client is set: an id and a secret, and neither is the built-in placeholder.
+        public bool Configured => !string.IsNullOrEmpty(clientId) && !string.IsNullOrEmpty(clientSecret)
+            && clientId != ClientId && clientSecret != ClientSecret;
 
         // A refresh token is on file, ie already connected.
         public bool Connected => RefreshToken != null;

@@ -1,7 +1,7 @@
 // Stand-in for the three servers that Mirono's Store reaches, in one small server on 127.0.0.1 at
 // the port given on the command line: the store repo's files (catalog.json, blocklist.json) and
-// the site's files (version.json, downloads/), both served from one folder (stubs/server/site,
-// or the folder given second), and the submission gateway:
+// the site's files (version.json, downloads/), both served from one folder (site/ beside the
+// exe, a copy of stubs/server/site, or the folder given second), and the submission gateway:
 //   GET  v1/auth/start?s=S  the sign-in page; visiting it signs S in
 //   GET  v1/auth/token?s=S  200 {token} once S is signed in, else 404
 //   POST v1/submissions     {text, owner} with the bearer token: 200 {number}, numbers counting
@@ -23,7 +23,7 @@ namespace MironoServer {
 
     public static void Main(string[] args) {
       int port = args.Length > 0 ? int.Parse(args[0]) : 8765;
-      string root = args.Length > 1 ? args[1] : Path.Combine(Path.GetDirectoryName(typeof(Server).Assembly.Location), "../../../site");
+      string root = args.Length > 1 ? args[1] : Path.Combine(Path.GetDirectoryName(typeof(Server).Assembly.Location), "site");
       Start(port, root);
       Console.WriteLine("stub server on http://127.0.0.1:" + port + "/ serving " + Path.GetFullPath(root));
       Thread.Sleep(Timeout.Infinite);

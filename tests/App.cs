@@ -105,7 +105,7 @@ namespace Mirono.Tests {
     }
 
     // The desktop that the Win32 stand-in shows: lines "pid x y w h flags class title".
-    public static void Windows(params string[] lines) {
+    public static void Desktop(params string[] lines) {
       string file = Path.Combine(Dir, "windows-" + (++windowFiles) + ".txt");
       File.WriteAllLines(file, lines);
       Env("MIRONO_WINDOWS", file);

@@ -5,8 +5,8 @@
  * - The desktop that Tidy sees: the windows listed in the file that MIRONO_WINDOWS names, one a
  *   line, "pid x y w h flags class title", flags of t (tool window), o (owned), c (cloaked),
  *   h (hidden), m (minimised) or "-"; enumerated in that order, the first one in the foreground.
- *   The file is read again when it changes. Minimising, restoring and the taskbar state change
- *   for real, and each change is written as a line to standard error.
+ *   The file is read again when it, or the variable, changes. Minimising (to the bottom of the z-order), restoring
+ *   (to the top) and the taskbar state change for real; each change is a line on standard error.
  * - Keys are up, the cursor is over no taskbar, ticks and the last input come from the clock,
  *   unless a test sets them through the winstub_* setters. PrintWindow and the DWM frame bounds
  *   fail, the DPI is 96. */
@@ -31,8 +31,9 @@ typedef BOOL (*ENUMPROC)(void *h, void *l);
 #define FAKE 0x7f000000L
 #define TRAY ((void *)0x7effffffL)
 static struct { uint32_t pid; RECT rc; int tool, owned, cloaked, hidden, min; WCHAR cls[64], title[256]; } w[MAXW];
-static int nw;
+static int nw, order[MAXW]; /* z-order, top first */
 static struct timespec loaded_at;
+static char loaded_from[1024];
 static void *fg;
 static int taskbar = 2; /* ABS_ALWAYSONTOP */
 static int keys[256], over_taskbar;
@@ -63,8 +64,9 @@ static void load(void) {
   const char *f = getenv("MIRONO_WINDOWS");
   struct stat st;
   if (!f || stat(f, &st) != 0) return;
-  if (st.st_mtim.tv_sec == loaded_at.tv_sec && st.st_mtim.tv_nsec == loaded_at.tv_nsec) return;
+  if (strcmp(f, loaded_from) == 0 && st.st_mtim.tv_sec == loaded_at.tv_sec && st.st_mtim.tv_nsec == loaded_at.tv_nsec) return;
   loaded_at = st.st_mtim;
+  snprintf(loaded_from, sizeof loaded_from, "%s", f);
   FILE *in = fopen(f, "r");
   if (!in) return;
   char line[1024], flags[16], cls[64];
@@ -82,6 +84,7 @@ static void load(void) {
     w[nw].min = strchr(flags, 'm') != NULL;
     widen(cls, w[nw].cls, 64);
     widen(line + off, w[nw].title, 256);
+    order[nw] = nw;
     nw++;
   }
   fclose(in);
@@ -98,6 +101,14 @@ static void note(const char *what, int i) {
   char cls[64], title[256];
   narrow(w[i].cls, cls, 64); narrow(w[i].title, title, 256);
   fprintf(stderr, "winstub: %s 0x%lx %s \"%s\"\n", what, (long)(FAKE + 1 + i), cls, title);
+}
+
+/* Minimising sends a window to the bottom of the z-order, restoring brings it to the top. */
+static void restack(int i, int top) {
+  int k = 0;
+  while (order[k] != i) k++;
+  if (top) { for (; k > 0; k--) order[k] = order[k - 1]; order[0] = i; }
+  else { for (; k < nw - 1; k++) order[k] = order[k + 1]; order[nw - 1] = i; }
 }
 
 static uint64_t clock_ms(void) {
@@ -120,7 +131,7 @@ uint32_t GetCurrentThreadId(void) { return (uint32_t)getpid(); }
 /* ---- the desktop that Tidy sees ---- */
 BOOL EnumWindows(ENUMPROC cb, void *l) {
   load();
-  for (int i = 0; i < nw; i++) if (!cb((void *)(FAKE + 1 + i), l)) break;
+  for (int k = 0; k < nw; k++) if (!cb((void *)(FAKE + 1 + order[k]), l)) break;
   return 1;
 }
 BOOL IsWindow(void *h) { return at(h) >= 0; }
@@ -161,8 +172,8 @@ BOOL ShowWindow(void *h, int cmd) {
   int i = at(h);
   if (i < 0) return 0;
   int was = !w[i].hidden && !w[i].min;
-  if (cmd == 9 && w[i].min) { w[i].min = 0; note("restore", i); }
-  else if ((cmd == 6 || cmd == 7 || cmd == 2) && !w[i].min) { w[i].min = 1; note("minimise", i); }
+  if (cmd == 9 && w[i].min) { w[i].min = 0; restack(i, 1); note("restore", i); }
+  else if ((cmd == 6 || cmd == 7 || cmd == 2) && !w[i].min) { w[i].min = 1; restack(i, 0); note("minimise", i); }
   return was;
 }
 BOOL ShowWindowAsync(void *h, int cmd) { return at(h) >= 0 ? (ShowWindow(h, cmd), 1) : 0; }

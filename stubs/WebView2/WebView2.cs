@@ -64,7 +64,7 @@ namespace Microsoft.Web.WebView2.Core {
       "SPAN", "B", "I", "A", "BUTTON", "STRONG", "EM", "SMALL", "IMG", "INPUT", "LABEL", "CODE", "SELECT", "TEXTAREA" };
 
     readonly SynchronizationContext ui;
-    readonly Action repaint;
+    readonly Microsoft.Web.WebView2.WinForms.WebView2 control;
     readonly Dictionary<string, string> hosts = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
     IEventLoop loop;
     IWindow window;
@@ -78,9 +78,9 @@ namespace Microsoft.Web.WebView2.Core {
     // The page's visible text, read after each turn that may have changed it.
     internal string VisibleText = "";
 
-    internal CoreWebView2(Action repaint) {
+    internal CoreWebView2(Microsoft.Web.WebView2.WinForms.WebView2 control) {
       ui = SynchronizationContext.Current ?? new SynchronizationContext();
-      this.repaint = repaint;
+      this.control = control;
     }
 
     public void SetVirtualHostNameToFolderMapping(string hostName, string folderPath, CoreWebView2HostResourceAccessKind kind) {
@@ -141,15 +141,12 @@ namespace Microsoft.Web.WebView2.Core {
       var done = new TaskCompletionSource<bool>();
       ui.Post(_ => {
         try {
-          repaint();
-          using (var bmp = Snapshot()) bmp.Save(stream, format == CoreWebView2CapturePreviewImageFormat.Png ? ImageFormat.Png : ImageFormat.Jpeg);
+          using (var bmp = control.Snapshot()) bmp.Save(stream, format == CoreWebView2CapturePreviewImageFormat.Png ? ImageFormat.Png : ImageFormat.Jpeg);
           done.SetResult(true);
         } catch (Exception ex) { done.SetException(ex); }
       }, null);
       return done.Task;
     }
-
-    internal Func<Bitmap> Snapshot;
 
     // Every call into the page goes through its event loop: Jint is not thread-safe.
     Task<object> Run(string script) {
@@ -177,7 +174,7 @@ namespace Microsoft.Web.WebView2.Core {
       var sb = new StringBuilder();
       if (window != null && window.Document.Body != null) Collect(window.Document.Body, sb);
       VisibleText = sb.ToString().Trim();
-      ui.Post(_ => repaint(), null);
+      ui.Post(_ => control.Invalidate(), null);
     }
 
     static void Collect(INode n, StringBuilder sb) {
@@ -223,11 +220,11 @@ namespace Microsoft.Web.WebView2.WinForms {
     }
 
     public Task EnsureCoreWebView2Async(CoreWebView2Environment environment) {
-      if (CoreWebView2 == null) CoreWebView2 = new CoreWebView2(Invalidate) { Snapshot = Snapshot };
+      if (CoreWebView2 == null) CoreWebView2 = new CoreWebView2(this);
       return Task.CompletedTask;
     }
 
-    Bitmap Snapshot() {
+    internal Bitmap Snapshot() {
       var bmp = new Bitmap(Math.Max(1, Width), Math.Max(1, Height));
       using (var g = Graphics.FromImage(bmp)) Draw(g);
       return bmp;

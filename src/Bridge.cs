@@ -67,7 +67,9 @@ namespace Mirono {
               if (view == "calendar" && overlay.Full) Full("calendar", await CalendarView(r));
               break; }
           case "calendar.disconnect": await calendar.Disconnect(); Full("calendar", await CalendarView(null)); break;
-          case "calendar.open": calendar.Open(Text(data, "id")); break;
+          case "calendar.open":
+            if (calendar.Open(Text(data, "id")) && calendar.lastUrlForTest != null) Console.WriteLine("open: " + calendar.lastUrlForTest);
+            break;
         }
       } catch (Exception e) {
         Console.Error.WriteLine("mirono: " + kind + ": " + e.Message);

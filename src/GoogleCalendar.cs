@@ -32,6 +32,8 @@ namespace Mirono
         private readonly string file;
         private readonly string clientId;
         private readonly string clientSecret;
+        // Stands in for Google's hosts in the addresses below when set (debug mode only).
+        private readonly string google;
         /// <summary>
         /// Raised to 4194304 characters, above the serializer's default limit, for large event
         /// lists.
@@ -59,6 +61,18 @@ namespace Mirono
             bool debug = Environment.GetEnvironmentVariable("MIRONO_DEBUG") == "1";
             clientId = (debug ? Environment.GetEnvironmentVariable("MIRONO_GCAL_ID") : null) ?? ClientId;
             clientSecret = (debug ? Environment.GetEnvironmentVariable("MIRONO_GCAL_SECRET") : null) ?? ClientSecret;
+            // MIRONO_GOOGLE_URL takes the place of Google's hosts, https or plain http on 127.0.0.1.
+            string g = debug ? Environment.GetEnvironmentVariable("MIRONO_GOOGLE_URL") : null;
+            Uri u;
+            if (!string.IsNullOrWhiteSpace(g) && Uri.TryCreate(g.EndsWith("/") ? g : g + "/", UriKind.Absolute, out u) &&
+                (u.Scheme == "https" || (u.Scheme == "http" && u.Host == "127.0.0.1")))
+                google = u.AbsoluteUri;
+        }
+
+        // The address with Google's host replaced by MIRONO_GOOGLE_URL, its path and query kept.
+        private string At(string url)
+        {
+            return google == null ? url : google + url.Substring(url.IndexOf('/', "https://".Length) + 1);
         }
 
         // A real OAuth client is set: an id and a secret, and neither is the built-in placeholder.
@@ -151,7 +165,7 @@ namespace Mirono
                 // 16 bytes give 22 characters once the "==" padding is trimmed.
                 string state = RandomB64(16);
 
-                string url = "https://accounts.google.com/o/oauth2/v2/auth?client_id=" + Uri.EscapeDataString(clientId)
+                string url = At("https://accounts.google.com/o/oauth2/v2/auth") + "?client_id=" + Uri.EscapeDataString(clientId)
                            + "&redirect_uri=" + Uri.EscapeDataString(redirect)
                            + "&response_type=code&scope=" + Uri.EscapeDataString(Scope)
                            + "&code_challenge=" + challenge
@@ -243,7 +257,7 @@ namespace Mirono
                 if (error != null) return Fail(error == "access_denied" ? "denied" : "google");
                 if (code == null || gotState != state) return Fail("google");
 
-                Dictionary<string, object> tok = await PostForm("https://oauth2.googleapis.com/token",
+                Dictionary<string, object> tok = await PostForm(At("https://oauth2.googleapis.com/token"),
                     new Dictionary<string, string> {
                         { "code", code },
                         { "client_id", clientId },
@@ -287,7 +301,7 @@ namespace Mirono
             if (accessToken != null && DateTime.UtcNow < accessUntil) return accessToken;
             string rt = RefreshToken;
             if (rt == null) return null;
-            var res = await PostForm("https://oauth2.googleapis.com/token", new Dictionary<string, string> {
+            var res = await PostForm(At("https://oauth2.googleapis.com/token"), new Dictionary<string, string> {
                 { "refresh_token", rt },
                 { "client_id", clientId },
                 { "client_secret", clientSecret },
@@ -326,7 +340,7 @@ namespace Mirono
             // The window starts at local midnight, so events earlier today are still listed. At
             // UTC+9, midnight is sent as 15:00Z of the previous day.
             DateTime start = DateTime.Today, end = DateTime.Today.AddDays(days);
-            string url = "https://www.googleapis.com/calendar/v3/calendars/primary/events"
+            string url = At("https://www.googleapis.com/calendar/v3/calendars/primary/events")
                        + "?singleEvents=true&orderBy=startTime&maxResults=50"
                        + "&timeMin=" + Uri.EscapeDataString(start.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ"))
                        + "&timeMax=" + Uri.EscapeDataString(end.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ"))
@@ -388,6 +402,12 @@ namespace Mirono
             // The host must be exactly one of these two. Subdomains or other Google hosts are
             // refused.
             if (u.Host != "www.google.com" && u.Host != "calendar.google.com") return false;
+            if (Environment.GetEnvironmentVariable("MIRONO_DEBUG") == "1"
+                && Environment.GetEnvironmentVariable("MIRONO_NO_OPEN") == "1")
+            {
+                lastUrlForTest = u.AbsoluteUri;
+                return true;
+            }
             try { Process.Start(u.AbsoluteUri); return true; }
             catch { return false; }
         }
@@ -402,7 +422,7 @@ namespace Mirono
             // Revocation is best-effort: its result is ignored, and the local token is already
             // gone even when offline.
             if (rt != null)
-                await PostForm("https://oauth2.googleapis.com/revoke", new Dictionary<string, string> { { "token", rt } });
+                await PostForm(At("https://oauth2.googleapis.com/revoke"), new Dictionary<string, string> { { "token", rt } });
             return Ok();
         }
 

@@ -28,13 +28,14 @@ namespace Mirono.Tests {
       // Loads the Win32 stand-in from this folder (the test host runs from another), so that
       // Mirono's dllmap finds it by its name.
       dlopen(Path.Combine(Base, "libwinstub.so"), 0x102 /*RTLD_NOW | RTLD_GLOBAL*/);
-      MironoServer.Server.Start(Port, Path.Combine(Base, "site"));
+      MironoServer.Server.Start(Port, Path.Combine(Base, "site"), Path.Combine(Dir, "events.json"));
       // One request first: HttpListener reads the system code page once, and after the page's
       // AngleSharp registers its code-page provider that read would need Windows' kernel32.
       new WebClient().DownloadString("http://127.0.0.1:" + Port + "/version.json");
       Env("MIRONO_DEBUG", "1"); Env("MIRONO_NO_OPEN", "1");
       Env("MIRONO_PLAYERS", Path.Combine(Dir, "players.json"));
       StoreAt("http://127.0.0.1:" + Port + "/");
+      Env("MIRONO_GOOGLE_URL", "http://127.0.0.1:" + Port + "/google/");
       var ready = new ManualResetEventSlim();
       Control made = null; // the thread must not touch App's statics while they are set up
       var t = new Thread(() => {

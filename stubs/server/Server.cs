@@ -6,6 +6,8 @@
 //   GET  v1/auth/token?s=S  200 {token} once S is signed in, else 404
 //   POST v1/submissions     {text, owner} with the bearer token: 200 {number}, numbers counting
 //                           up; 401 without a valid token
+// and, under google/, Google's sign-in and Calendar servers (Google.cs), the events read from the
+// file given third.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -24,12 +26,12 @@ namespace MironoServer {
     public static void Main(string[] args) {
       int port = args.Length > 0 ? int.Parse(args[0]) : 8765;
       string root = args.Length > 1 ? args[1] : Path.Combine(Path.GetDirectoryName(typeof(Server).Assembly.Location), "site");
-      Start(port, root);
+      Start(port, root, args.Length > 2 ? args[2] : null);
       Console.WriteLine("stub server on http://127.0.0.1:" + port + "/ serving " + Path.GetFullPath(root));
       Thread.Sleep(Timeout.Infinite);
     }
 
-    public static HttpListener Start(int port, string root) {
+    public static HttpListener Start(int port, string root, string events = null) {
       var listener = new HttpListener();
       listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
       listener.Start();
@@ -38,16 +40,17 @@ namespace MironoServer {
         while (listener.IsListening) {
           HttpListenerContext c;
           try { c = listener.GetContext(); } catch { return; }
-          try { Serve(c, root); } catch (Exception e) { Console.Error.WriteLine("stub server: " + e.Message); }
+          try { Serve(c, root, events); } catch (Exception e) { Console.Error.WriteLine("stub server: " + e.Message); }
           finally { c.Response.Close(); }
         }
       }) { IsBackground = true }.Start();
       return listener;
     }
 
-    static void Serve(HttpListenerContext c, string root) {
+    static void Serve(HttpListenerContext c, string root, string events) {
       string path = c.Request.Url.AbsolutePath.TrimStart('/'), s = c.Request.QueryString["s"];
       lock (tokens) {
+        if (Google.Serve(c, path, events)) return;
         if (path == "v1/auth/start" && !string.IsNullOrEmpty(s)) {
           if (!tokens.ContainsKey(s)) tokens[s] = NewToken();
           Reply(c, 200, "text/html", "<!doctype html><title>Signed in</title><p>Signed in. Go back to Mirono and open the store again.</p>");
@@ -72,13 +75,13 @@ namespace MironoServer {
       }
     }
 
-    static string NewToken() {
+    internal static string NewToken() {
       var b = new byte[32];
       using (var rng = RandomNumberGenerator.Create()) rng.GetBytes(b);
       return BitConverter.ToString(b).Replace("-", "").ToLowerInvariant();
     }
 
-    static void Reply(HttpListenerContext c, int status, string type, string text) { Reply(c, status, type, Encoding.UTF8.GetBytes(text)); }
+    internal static void Reply(HttpListenerContext c, int status, string type, string text) { Reply(c, status, type, Encoding.UTF8.GetBytes(text)); }
     static void Reply(HttpListenerContext c, int status, string type, byte[] body) {
       c.Response.StatusCode = status;
       c.Response.ContentType = type;

@@ -88,7 +88,7 @@ namespace Mirono {
 
     void Open(Uri u) {
       if (u == null) return;
-      if (Environment.GetEnvironmentVariable("MIRONO_DEBUG") == "1" && Environment.GetEnvironmentVariable("MIRONO_NO_OPEN") == "1") {
+      if (GoogleCalendar.NoOpen) {
         lastUrlForTest = u.AbsoluteUri;
         Console.WriteLine("open: " + lastUrlForTest);
         return;

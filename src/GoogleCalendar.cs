@@ -53,6 +53,9 @@ namespace Mirono
         // Set instead of opening the browser when MIRONO_NO_OPEN is on in debug mode.
         public string lastUrlForTest;
 
+        internal static bool NoOpen => Environment.GetEnvironmentVariable("MIRONO_DEBUG") == "1"
+            && Environment.GetEnvironmentVariable("MIRONO_NO_OPEN") == "1";
+
         public GoogleCalendar(string dataDir)
         {
             file = Path.Combine(dataDir, "calendar.json");
@@ -172,8 +175,7 @@ namespace Mirono
                            + "&code_challenge_method=S256&state=" + state
                            + "&access_type=offline&prompt=consent";
 
-                if (!(Environment.GetEnvironmentVariable("MIRONO_DEBUG") == "1"
-                    && Environment.GetEnvironmentVariable("MIRONO_NO_OPEN") == "1"))
+                if (!NoOpen)
                     Process.Start(url);
                 else
                     lastUrlForTest = url;
@@ -402,8 +404,7 @@ namespace Mirono
             // The host must be exactly one of these two. Subdomains or other Google hosts are
             // refused.
             if (u.Host != "www.google.com" && u.Host != "calendar.google.com") return false;
-            if (Environment.GetEnvironmentVariable("MIRONO_DEBUG") == "1"
-                && Environment.GetEnvironmentVariable("MIRONO_NO_OPEN") == "1")
+            if (NoOpen)
             {
                 lastUrlForTest = u.AbsoluteUri;
                 return true;

@@ -105,13 +105,15 @@ namespace Mirono {
                 // A reported size of 0 or over 2 MiB yields no art. This bound also keeps the uint
                 // cast below exact.
                 if (s.Size == 0 || s.Size > 2 * 1024 * 1024) return null;          // don't buffer absurd art
-                var reader = new Windows.Storage.Streams.DataReader(s.GetInputStreamAt(0));
-                await Wait(reader.LoadAsync((uint)s.Size));
-                byte[] b = new byte[s.Size]; reader.ReadBytes(b);
-                string mime = string.IsNullOrEmpty(s.ContentType) ? "image/png" : s.ContentType;
-                // Any non-image content type is labelled image/png so the data URI stays an image.
-                if (!mime.StartsWith("image/", StringComparison.Ordinal)) mime = "image/png";
-                return "data:" + mime + ";base64," + Convert.ToBase64String(b);
+                using (var input = s.GetInputStreamAt(0))
+                using (var reader = new Windows.Storage.Streams.DataReader(input)) {
+                    await Wait(reader.LoadAsync((uint)s.Size));
+                    byte[] b = new byte[s.Size]; reader.ReadBytes(b);
+                    string mime = string.IsNullOrEmpty(s.ContentType) ? "image/png" : s.ContentType;
+                    // Any non-image content type is labelled image/png so the data URI stays an image.
+                    if (!mime.StartsWith("image/", StringComparison.Ordinal)) mime = "image/png";
+                    return "data:" + mime + ";base64," + Convert.ToBase64String(b);
+                }
             } finally { s.Dispose(); }
         }
 

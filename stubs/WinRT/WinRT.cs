@@ -28,7 +28,7 @@ namespace Windows.Foundation {
 }
 
 namespace Windows.Storage.Streams {
-  public interface IInputStream { }
+  public interface IInputStream : IDisposable { }
 
   public interface IRandomAccessStreamWithContentType : IDisposable {
     ulong Size { get; }
@@ -55,7 +55,8 @@ namespace Windows.Storage.Streams {
     public void Dispose() { bytes = null; }
   }
 
-  public class DataReader {
+  // Disposing the reader closes its input stream, as in WinRT.
+  public class DataReader : IDisposable {
     readonly FileStreamReference stream;
     uint loaded;
     public DataReader(IInputStream inputStream) { stream = (FileStreamReference)inputStream; }
@@ -68,6 +69,7 @@ namespace Windows.Storage.Streams {
       Array.Copy(stream.Bytes, stream.Offset, value, 0, value.Length);
       stream.Offset += value.Length; loaded -= (uint)value.Length;
     }
+    public void Dispose() { stream.Dispose(); }
   }
 }
 

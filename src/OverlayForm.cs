@@ -197,7 +197,7 @@ namespace Mirono {
     public System.Threading.Tasks.Task<byte[]> CaptureAsync() {
       var ms = new MemoryStream();
       return web.CoreWebView2.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png, ms)
-        .ContinueWith(_ => ms.ToArray());
+        .ContinueWith(t => { t.GetAwaiter().GetResult(); return ms.ToArray(); }); // a failed capture throws
     }
 
     // Test hook: evaluate JS in the overlay page.

@@ -28,7 +28,7 @@ namespace Windows.Foundation {
 }
 
 namespace Windows.Storage.Streams {
-  public interface IInputStream : IDisposable { }
+  public interface IInputStream { }
 
   public interface IRandomAccessStreamWithContentType : IDisposable {
     ulong Size { get; }

@@ -7,7 +7,6 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
 using Collections = System.Collections;
-using CString = System.String;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
@@ -22,7 +21,7 @@ namespace Mirono
     {
         const int ABS_AUTOHIDE = 0x1;
         // 会議アプリは自動では隠さない（選択肢の中には出す）
-        static readonly HashSet<CString> MeetingApps =
+        static readonly HashSet<string> MeetingApps =
             new HashSet<string>(StringComparer.OrdinalIgnoreCase) {
                 "ms-teams", "teams", "zoom", "webex", "ciscocollabhost",
                 "ciscowebexstart", "atmgr", "webexmta", "msteams"
@@ -39,7 +38,7 @@ namespace Mirono
         int taskbarPrev = -1;
         public bool Active { get; private set; }
         public IntPtr KeepWindow = IntPtr.Zero;   // 「最前面へ」で直前に作業していた窓
-        HashSet<CString> keepApps =
+        HashSet<string> keepApps =
             new HashSet<string>(StringComparer.OrdinalIgnoreCase); // これだけ残す（ワンクリックで残る窓）
         public event Action Changed;     // 表示を更新させる
         public event Action RemindDue;   // 決めた時間が過ぎた
@@ -95,9 +94,9 @@ namespace Mirono
             object keepObj;
             // A string is itself enumerable (of chars), so it is excluded. Elements that aren't
             // strings are skipped.
-            if (opt.TryGetValue("keepApps", out keepObj) && keepObj is Collections.IEnumerable && !(keepObj is CString))
+            if (opt.TryGetValue("keepApps", out keepObj) && keepObj is Collections.IEnumerable && !(keepObj is string))
                 foreach (var o in (Collections.IEnumerable)keepObj)
-                    if (o is CString) keepApps.Add((CString)o);
+                    if (o is string) keepApps.Add((string)o);
 
             var list = windows ? FindWindowsToMinimize() : new List<IntPtr>();
             int tb = taskbar ? GetTaskbarState() : -1;
@@ -119,8 +118,8 @@ namespace Mirono
                 // leaves it in place.
                 Color color = Color.FromArgb(31, 41, 55);
                 object c;
-                if (opt.TryGetValue("color", out c) && c is CString)
-                    try { color = ColorTranslator.FromHtml((CString)c); } catch {}
+                if (opt.TryGetValue("color", out c) && c is string)
+                    try { color = ColorTranslator.FromHtml((string)c); } catch {}
                 // One curtain per screen, sized to that screen's full bounds.
                 foreach (var scr in Screen.AllScreens)
                 {
@@ -240,7 +239,7 @@ namespace Mirono
         }
 
         // 窓のプロセス名
-        static CString ProcessNameOf(IntPtr h)
+        static string ProcessNameOf(IntPtr h)
         {
             uint pid;
             GetWindowThreadProcessId(h, out pid);
@@ -251,7 +250,7 @@ namespace Mirono
         /// <summary>
         /// null is looked up as "", which is never in the set.
         /// </summary>
-        public static bool IsMeetingApp(CString name)
+        public static bool IsMeetingApp(string name)
         {
             return MeetingApps.Contains(name ?? "");
         }
@@ -304,8 +303,8 @@ namespace Mirono
                 groups[app].Add(h);
             }
             var info = Apps();
-            var names = new Dictionary<CString, CString>(StringComparer.OrdinalIgnoreCase);
-            foreach (var x in (List<Dictionary<string, object>>)info["apps"]) names[(CString)x["app"]] = (CString)x["name"];
+            var names = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            foreach (var x in (List<Dictionary<string, object>>)info["apps"]) names[(string)x["app"]] = (string)x["name"];
             var list = new List<Dictionary<string, object>>();
             foreach (var app in order)
             {
@@ -324,7 +323,7 @@ namespace Mirono
                 foreach (var h in ws) if (h == current) rep = h; // いま前にある窓を代表に
                 var sb = new StringBuilder(256);
                 GetWindowText(rep, sb, sb.Capacity);
-                CString name;
+                string name;
                 if (!names.TryGetValue(app, out name)) name = app;
                 var d = new Dictionary<string, object> {
                     {"app", app}, {"name", name}, {"title", sb.ToString()},
@@ -340,7 +339,7 @@ namespace Mirono
             return list;
         }
 
-        static CString IconOf(IntPtr h)
+        static string IconOf(IntPtr h)
         {
             try
             {
@@ -357,7 +356,7 @@ namespace Mirono
         }
 
         // 窓の中身のキャプチャ（次に戻す窓を顔で選べるように）
-        static CString Thumb(IntPtr h)
+        static string Thumb(IntPtr h)
         {
             try
             {

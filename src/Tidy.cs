@@ -331,7 +331,7 @@ namespace Mirono
                     {"current", string.Equals(app, curApp, StringComparison.OrdinalIgnoreCase)},
                 };
                 var thumb = Thumb(rep);
-                if (thumb != null) d["thumb"] = thumb;   // 窓の中身（No.12）。印刷できない窓（GPU/黒）は出さない
+                if (thumb != null) d["thumb"] = thumb;   // 窓の中身。印刷できない窓（GPU/黒）は出さない
                 var icon = IconOf(rep);
                 if (icon != null) d["icon"] = icon;
                 list.Add(d);
@@ -497,7 +497,7 @@ namespace Mirono
             var abd = new APPBARDATA();
             abd.cbSize = Marshal.SizeOf(typeof(APPBARDATA));
             // Returns the ABS_* bits. ABS_AUTOHIDE is 1.
-            return (int)SHAppBarMessage(4 /*ABM_GETSTATE*/, ref abd).ToInt32();
+            return SHAppBarMessage(4 /*ABM_GETSTATE*/, ref abd).ToInt32();
         }
 
         static void SetTaskbarState(int state)
@@ -552,7 +552,7 @@ namespace Mirono
             return GetTickCount() - li.dwTime;
         }
 
-        // ---------- 選ぶ窓を間違えない（No.12） ----------
+        // ---------- 選ぶ窓を間違えない ----------
 
         // 今さっきの本人の操作（キー・クリック）の時刻（ミリ秒・64bit の区切り）
         ulong lastUserAct;
@@ -569,7 +569,7 @@ namespace Mirono
             var cls = sb.ToString();
             return cls == "Shell_TrayWnd" || cls == "Shell_SecondaryTrayWnd"
                 || cls == "TaskListThumbnailWnd" || cls == "XamlExplorerHostIslandWindow"
-                || cls == "Windows.UI.Core.CoreWindow"; // プレビュー等（No.12）
+                || cls == "Windows.UI.Core.CoreWindow"; // プレビュー等
         }
 
         void WatchTick(object s, EventArgs e)

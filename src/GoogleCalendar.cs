@@ -94,7 +94,7 @@ namespace Mirono
                 try
                 {
                     if (!File.Exists(file)) return null;
-                    var d = json.Deserialize<Dictionary<string, object>>(File.ReadAllText(file, System.Text.Encoding.UTF8));
+                    var d = json.Deserialize<Dictionary<string, object>>(File.ReadAllText(file, Encoding.UTF8));
                     object k;
                     // A file without a string "key" reads as not connected, the same as a missing
                     // file.
@@ -208,7 +208,7 @@ namespace Mirono
                         Task<int> readTask = stream.ReadAsync(buf, 0, buf.Length);
                         // A connection that sends nothing within 5 s is dropped and the loop goes
                         // on accepting. The 5-minute deadline still applies.
-                        if (await Task.WhenAny(readTask, Task.Delay(5000)) != (Task)readTask) continue;
+                        if (await Task.WhenAny(readTask, Task.Delay(5000)) != readTask) continue;
 
                         int n = readTask.Result;
                         string req = Encoding.ASCII.GetString(buf, 0, n);
@@ -478,12 +478,11 @@ namespace Mirono
             Task<WebResponse> task = req.GetResponseAsync();
             // This WhenAny caps the whole wait at 15 s. Abort cancels the pending request so it
             // does not linger.
-            if (await Task.WhenAny(task, Task.Delay(15000)) != (Task)task) { req.Abort(); return null; }
+            if (await Task.WhenAny(task, Task.Delay(15000)) != task) { req.Abort(); return null; }
             HttpWebResponse res;
             try
             {
-                WebResponse r = await task;
-                res = (HttpWebResponse)r;
+                res = (HttpWebResponse)(await task);
             }
             catch (WebException e)
             {

@@ -247,8 +247,7 @@ namespace Mirono
                 // 8 second delay is what actually ends a hung request.
                 if (await Task.WhenAny(task, Task.Delay(8000)) != task)
                     { try { req.Abort(); } catch { } return null; }
-                var webResp = await task;
-                var resp = (HttpWebResponse)webResp;
+                var resp = (HttpWebResponse)(await task);
                 using (resp)
                 {
                     // Any status other than 200 counts as no file.

@@ -106,7 +106,7 @@ namespace Mirono {
                 // cast below exact.
                 if (s.Size == 0 || s.Size > 2 * 1024 * 1024) return null;          // don't buffer absurd art
                 // Disposing the reader closes the input stream under it as well.
-                using (var reader = new Windows.Storage.Streams.DataReader(s.GetInputStreamAt(0))) {
+                using (var reader = new DataReader(s.GetInputStreamAt(0))) {
                     await Wait(reader.LoadAsync((uint)s.Size));
                     byte[] b = new byte[s.Size]; reader.ReadBytes(b);
                     string mime = string.IsNullOrEmpty(s.ContentType) ? "image/png" : s.ContentType;

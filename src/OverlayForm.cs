@@ -20,7 +20,7 @@ namespace Mirono {
 
     readonly WebView2 web;
     bool ready;
-    Dictionary<string, object> pendingShow; // a message that raced ahead of "ready"
+    Dictionary<string, object> pending; // a message that raced ahead of "ready"
     /// <summary>
     /// Backdrop data URLs can be far larger than the serializer's default length limit.
     /// </summary>
@@ -91,7 +91,7 @@ namespace Mirono {
     void Post(Dictionary<string, object> msg) {
       // Any message, "hide" included, replaces the one held before "ready", so only the last one
       // sent before then reaches the page.
-      if (!ready) { pendingShow = msg; return; }
+      if (!ready) { pending = msg; return; }
       web.CoreWebView2.PostWebMessageAsJson(json.Serialize(msg));
     }
 
@@ -221,7 +221,7 @@ namespace Mirono {
         ready = true;
         // Flushes the message held back before "ready". Post now sends directly because ready is
         // set.
-        if (pendingShow != null) { Post(pendingShow); pendingShow = null; }
+        if (pending != null) { Post(pending); pending = null; }
         return;
       }
       // The local copy keeps the delegate stable if a handler unsubscribes meanwhile.

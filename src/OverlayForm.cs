@@ -194,14 +194,14 @@ namespace Mirono {
     }
 
     // PNG capture of the overlay page.
-    public System.Threading.Tasks.Task<byte[]> CaptureAsync() {
+    public Task<byte[]> CaptureAsync() {
       var ms = new MemoryStream();
       return web.CoreWebView2.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png, ms)
         .ContinueWith(t => { t.GetAwaiter().GetResult(); return ms.ToArray(); }); // a failed capture throws
     }
 
     // Test hook: evaluate JS in the overlay page.
-    public System.Threading.Tasks.Task<string> EvalForTest(string js) {
+    public Task<string> EvalForTest(string js) {
       return web.CoreWebView2.ExecuteScriptAsync(js);
     }
 
